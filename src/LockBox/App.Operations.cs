@@ -19,6 +19,25 @@ public static class OperationRecoveryTranslations
     }
 
     /// <summary>
+    /// Returns the title or message for the language, or null for any other key or an unlisted
+    /// language, so Localization falls back to its catalog.
+    /// </summary>
+    public static string? Find(string languageCode, string key)
+    {
+        if (!Values.TryGetValue(languageCode, out var value))
+        {
+            return null;
+        }
+
+        return key switch
+        {
+            TitleKey => value.Title,
+            MessageKey => value.Message,
+            _ => null
+        };
+    }
+
+    /// <summary>
     /// Each entry pairs a short title with the message body. A new language needs both strings, and
     /// the key must be the same code that callers pass to Supports.
     /// </summary>
