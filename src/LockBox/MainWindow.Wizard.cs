@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Runtime.Versioning;
 using App.Startup;
+using LockBox.Licensing;
 
 namespace LockBox;
 

@@ -121,6 +121,7 @@ public partial class MainWindow : Window
         /// happened.
         /// </summary>
         public List<string> Keys { get; set; } = [];
+        public List<string> KeyFiles { get; set; } = [];
         public bool KeysLoadedFromArchive { get; set; }
     }
 
