@@ -36,8 +36,8 @@ public static class CryptoProfiles
     /// </summary>
     private static readonly IReadOnlyList<CryptoProfile> Profiles = [
         // Modern profiles
-        Modern("ChaCha20Poly1305-256", "ChaCha20-Poly1305 AEAD · 256-bit", CryptoProfileKind.ChaCha20Poly1305, 32, 32, HashAlgorithmName.SHA512),
-        Modern("AesGcm-256", "AES-GCM AEAD · 256-bit", CryptoProfileKind.AesGcm, 32, 32, HashAlgorithmName.SHA512),
+        Modern("ChaCha20Poly1305-256", "ChaCha20-Poly1305 AEAD · 256-bit", CryptoProfileKind.ChaCha20Poly1305, 32, 0, HashAlgorithmName.SHA512),
+        Modern("AesGcm-256", "AES-GCM AEAD · 256-bit", CryptoProfileKind.AesGcm, 32, 0, HashAlgorithmName.SHA512),
         Modern("AesCtrHmacSha512-512-512", "AES-CTR + HMAC-SHA512 · 512-bit HMAC", CryptoProfileKind.ModernAesCtrHmac, 32, 64, HashAlgorithmName.SHA512),
         Modern("AesCtrHmacSha512-1024-512", "AES-CTR + HMAC-SHA512 · 1024-bit HMAC", CryptoProfileKind.ModernAesCtrHmac, 32, 128, HashAlgorithmName.SHA512),
         Modern("AesCtrHmacSha3-512-512", "AES-CTR + HMAC-SHA3-512 · 512-bit HMAC", CryptoProfileKind.ModernAesCtrHmac, 32, 64, HashAlgorithmName.SHA3_512),
@@ -70,8 +70,9 @@ public static class CryptoProfiles
         => All.Where(profile => edition >= profile.MinimumEdition).ToList();
 
     /// <summary>
-    /// The nonce is always 16 bytes and the tag length always equals the MAC key length. Example: a
-    /// 64-byte HMAC key gives a 64-byte tag.
+    /// An AEAD profile (no MAC key) takes a 12-byte nonce and a 16-byte tag. The others are CTR with
+    /// a 16-byte counter block and an HMAC tag as long as its hash, 64 bytes for SHA-512 and
+    /// SHA3-512 whatever the MAC key length; Twofish and Serpent name their block cipher.
     /// </summary>
     private static CryptoProfile Modern(
         string id,
@@ -89,14 +90,20 @@ public static class CryptoProfiles
             EncryptionKeyBytes = encryptionKeyBytes,
             MacKeyBytes = macKeyBytes,
             MacHash = macHash,
-            NonceBytes = 16,
-            TagBytes = macKeyBytes,
+            NonceBytes = macKeyBytes == 0 ? 12 : 16,
+            TagBytes = macKeyBytes == 0 ? 16 : 64,
+            BlockCipherName = kind switch
+            {
+                CryptoProfileKind.ModernTwofishCtrHmac => "Twofish",
+                CryptoProfileKind.ModernSerpentCtrHmac => "Serpent",
+                _ => null
+            },
             MinimumEdition = minimumEdition
         };
 
     /// <summary>
-    /// Builds the classic block-cipher kind, the only place BlockCipherName is set; it takes no
-    /// minimum edition, so such profiles stay at Free.
+    /// Builds the classic block-cipher kind from a named cipher; it takes no minimum edition, so
+    /// such profiles stay at Free.
     /// </summary>
     private static CryptoProfile Other(string id, string displayName, string blockCipherName, int encryptionKeyBytes, int macKeyBytes, HashAlgorithmName macHash)
         => new()

@@ -92,7 +92,7 @@ namespace LockBox
         public required string Key { get; init; }
     }
 
-    public sealed class ContainerEditPlan
+    public sealed partial class ContainerEditPlan
     {
         public const int UndoLimit = 10;
         private readonly Dictionary<string, ContainerEditEntry> _original;
@@ -224,7 +224,13 @@ namespace LockBox
 namespace App.Startup
 {
     internal sealed record ContainerEditEntry(LockBox.ContainerBrowserItem Item,
-        ContainerFileStamp? Source);
+        ContainerFileStamp? Source)
+    {
+        /// <summary>
+        /// The entry's path in the original archive; null for what was added from disk.
+        /// </summary>
+        public string? ArchivePath { get; init; }
+    }
     internal sealed record ContainerEditCheckpoint(ContainerEditEntry[] Entries,
         ContainerEditEntry[][] UndoHistory);
     internal sealed partial record ContainerFileStamp(string Path, long Length, string Hash)

@@ -31,7 +31,7 @@ public static partial class LockBoxContainerService
     private const int DestructionKeyBytes = 64;
     private const int DestructionTagBytes = 64;
     private const int DestructionRandomPasswordBytes = 128;
-    private const string DestructionEncryptionProfileId = "AES-256-GCM";
+    private const string DestructionEncryptionProfileId = "AesGcm-256";
     private const int MaxMetadataCipherBytes = 16 * 1024 * 1024;
     private static readonly uint[] VerificationCrcTable = CreateVerificationCrcTable();
     private static readonly byte[] Magic = Encoding.ASCII.GetBytes("LBX1");
@@ -298,7 +298,8 @@ public static partial class LockBoxContainerService
                 else
                 {
                     _input = new HmacVerifyingStream(input, layer, _profile, authenticationKeyVal);
-                    if (_profile.Kind == CryptoProfileKind.SerpentCtrHmac)
+                    _nonceBase.CopyTo(_counterBlock, 0);
+                    if (_profile.BlockCipherName is not null)
                     {
                         _bcBlockCipher = LockBoxContainerService.CreateBlockCipher(_profile.BlockCipherName);
                         _bcBlockCipher.Init(true, new KeyParameter(encryptionKeyVal));
@@ -372,6 +373,17 @@ public static partial class LockBoxContainerService
         {
             if (count == 0)
                 return 0;
+
+            // HMAC layers are authenticated by the HmacVerifyingStream below; CBC is undone by its
+            // CryptoStream and CTR is applied here.
+            if (_engine is null)
+            {
+                _cancellation.ThrowIfCancellationRequested();
+                int read = _input.Read(buffer, offset, count);
+                if (_profile.Kind != CryptoProfileKind.AesCbcHmac)
+                    LockBoxContainerService.ApplyCtr(buffer, offset, read, _counterBlock, _keystreamBlock, ref _keystreamOffset, _aesTransform, _bcBlockCipher);
+                return read;
+            }
 
             if (_plainOffset >= _plainCount && _plainProcessed < _layer.PlainLength)
             {
@@ -1166,12 +1178,12 @@ public static partial class LockBoxContainerService
                     DecryptCbc(inputPath, outputPath, encryptionKey, nonce, layer.CipherLength - profile.TagBytes, processedBytes, cancellationToken);
                     break;
                 case CryptoProfileKind.AesCtrHmac:
-                case CryptoProfileKind.BlockCipherCtrHmac:
-                case CryptoProfileKind.TwofishCtrHmac:
                     DecryptAuthenticated(inputPath, layer.CipherLength, integrityKey, profile.MacHash, cancellationToken);
                     DecryptCtr(inputPath, outputPath, encryptionKey, nonce, profile.Kind, legacyCounterUpdate: false, processedBytes,
                         cancellationToken, layer.CipherLength - profile.TagBytes);
                     break;
+                case CryptoProfileKind.BlockCipherCtrHmac:
+                case CryptoProfileKind.TwofishCtrHmac:
                 case CryptoProfileKind.SerpentCtrHmac:
                     DecryptAuthenticated(inputPath, layer.CipherLength, integrityKey, profile.MacHash, cancellationToken);
                     DecryptBlockCipherCtr(inputPath, outputPath, encryptionKey, nonce, profile, processedBytes, cancellationToken,
@@ -1287,7 +1299,7 @@ public static partial class LockBoxContainerService
         aes.Padding = PaddingMode.PKCS7;
 
         using var input = new FileStream(inputPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-        using var limited = new App.Startup.LimitedReadStream(input, cipherLength);
+        using var limited = new LimitedReadStream(input, cipherLength);
         using var crypto = new CryptoStream(limited, aes.CreateDecryptor(), CryptoStreamMode.Read);
         using var output = new FileStream(outputPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         CopyWithProgress(crypto, output, processedBytes, cancellationToken);
@@ -1493,7 +1505,7 @@ public static partial class LockBoxContainerService
         CancellationToken cancellationToken)
     {
         using var input = new FileStream(containerPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-        using var limitedInput = new App.Startup.LimitedReadStream(input, payloadLength);
+        using var limitedInput = new LimitedReadStream(input, payloadLength);
         using var output = new FileStream(outputPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         // The position is set on the raw stream, and the limiter counts from whatever position it
         // has when reading starts.
