@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using LockBox.Licensing;
 
 namespace App.Startup;
@@ -24,7 +25,7 @@ internal static partial class LicenseCache
         LicensePayload payload = null;
         try
         {
-            payload = JsonSerializer.Deserialize<LicensePayload>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            payload = JsonSerializer.Deserialize<LicensePayload>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
