@@ -325,7 +325,9 @@ public static partial class LockBoxContainerService
             throw new InvalidOperationException(Localization.Translate("ServiceEnterMasterPassword"));
 
         IReadOnlyList<string> parts = GetContainerParts(request.ContainerPath);
-        ContainerMetadata metadata = ReadAndParseMetadata(new MultiPartReadStream(parts), request.MasterPassword, request.ContainerPath, progress, cancellationToken).Metadata;
+        ContainerMetadata metadata;
+        using (var stream = new MultiPartReadStream(parts))
+            metadata = ReadAndParseMetadata(stream, request.MasterPassword, request.ContainerPath, progress, cancellationToken).Metadata;
         progress?.Report(new ContainerProgress(5, Localization.Translate("ProgressVerifying")));
         long fileCount;
         using (Stream archive = CreateDecryptedArchiveStream(parts, request.MasterPassword, request.LayerKeysInOriginalOrder ?? [], cancellationToken))
