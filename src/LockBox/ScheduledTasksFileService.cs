@@ -156,6 +156,68 @@ public static class ScheduledTasksFileService
         }
     }
 
+    /// <summary>
+    /// Writes the envelope that Load reads. The records are built before anything is written, so a
+    /// task with generated keys refuses the export and leaves no file behind. The file is written
+    /// beside the target and then moved into place.
+    /// </summary>
+    public static void Save(
+        string filePath,
+        string password,
+        IReadOnlyList<ScheduledContainerTaskDefinition> tasks)
+    {
+        ValidatePassword(password);
+        FilePayload payload = new()
+        {
+            Version = FormatVersion,
+            CreatedUtc = DateTimeOffset.UtcNow.ToString("O"),
+            Tasks = tasks.Select(ToRecord).ToList()
+        };
+
+        byte[] salt = RandomNumberGenerator.GetBytes(SaltBytes);
+        byte[] nonce = RandomNumberGenerator.GetBytes(NonceBytes);
+        byte[] tag = new byte[TagBytes];
+        byte[] plaintext = JsonSerializer.SerializeToUtf8Bytes(payload, JsonOptions);
+        byte[] ciphertext = new byte[plaintext.Length];
+        byte[] key = DeriveKey(password, salt);
+        try
+        {
+            using var aesGcm = new AesGcm(key, TagBytes);
+            aesGcm.Encrypt(nonce, plaintext, ciphertext, tag, AssociatedData);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(key);
+            CryptographicOperations.ZeroMemory(plaintext);
+        }
+
+        FileEnvelope envelope = new()
+        {
+            Version = FormatVersion,
+            Format = FormatName,
+            Kdf = "PBKDF2-SHA512",
+            KdfIterations = KdfIterations,
+            SaltBase64 = Convert.ToBase64String(salt),
+            NonceBase64 = Convert.ToBase64String(nonce),
+            TagBase64 = Convert.ToBase64String(tag),
+            CiphertextBase64 = Convert.ToBase64String(ciphertext)
+        };
+
+        string tempPath = filePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            File.WriteAllBytes(
+                tempPath,
+                JsonSerializer.SerializeToUtf8Bytes(envelope, JsonOptions));
+            File.Move(tempPath, filePath, overwrite: true);
+        }
+        catch
+        {
+            DeleteQuiet(tempPath);
+            throw;
+        }
+    }
+
     private static TaskRecord ToRecord(ScheduledContainerTaskDefinition task)
     {
         if (task.Request.UseRandomLayerKeys)
