@@ -255,7 +255,7 @@ public partial class MainWindow
             {
                 var path = fileBox.Text.Trim();
                 if (path.Length == 0) throw new InvalidOperationException(Localization.Translate("ErrorChooseKeyFile", layer.Index));
-                _open.Keys[layer.Index - 1] = KeyArchiveService.LoadKeyFile(path, _open.Metadata, layer.Index - 1);
+                _open.Keys[layer.Index - 1] = KeyArchiveService.LoadKeyFile(path, _open.Metadata, layer.Index);
                 _open.KeyFiles[layer.Index - 1] = path;
                 _open.KeysLoadedFromArchive = true;
                 if (index == layers.Count - 1) ShowOpenReady(); else ShowOpenKey(index + 1);
