@@ -16,7 +16,7 @@ public enum RecoverableOperationKind
 /// </summary>
 public static class OperationRecoveryService
 {
-    internal static string JournalDirectory { get; set; } = Path.Combine(
+    private static readonly string JournalDirectory = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LockBox", "Recovery");
 
     public static RecoveryTracker CreateTracker(RecoverableOperationKind kind) => new(kind, JournalDirectory);
