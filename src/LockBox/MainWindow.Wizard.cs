@@ -69,12 +69,16 @@ public partial class MainWindow
 
         var back = WithAutomationId(SecondaryButton(Localization.Translate("BackButton")), "CreateLayerBackButton");
         // Back saves without requiring a key, so a half-filled layer can be left. Any text that is
-        // present is still validated and can throw here, because Back has no try/catch.
+        // present is still validated; a refused key is shown and the page stays.
         back.Click += (_, _) =>
         {
-            SaveCreateLayer(index, algorithmBox, keyBox, false);
-            if (index == 0) ShowCreateSetup();
-            else ShowCreateLayer(index - 1);
+            try
+            {
+                SaveCreateLayer(index, algorithmBox, keyBox, false);
+                if (index == 0) ShowCreateSetup();
+                else ShowCreateLayer(index - 1);
+            }
+            catch (Exception ex) { ShowError(ex); }
         };
         // The last layer's Next leads to the summary instead of another layer.
         var next = WithAutomationId(PrimaryButton(index == _create.LayerCount - 1 ? Localization.Translate("SummaryButton") : Localization.Translate("NextButton")), "CreateLayerNextButton");
@@ -270,8 +274,12 @@ public partial class MainWindow
         var back = WithAutomationId(SecondaryButton(Localization.Translate("BackButton")), "OpenLayerBackButton");
         back.Click += (_, _) =>
         {
-            SaveOpenKey(layer, keyBox, false);
-            if (index == 0) ShowOpenSetup(); else ShowOpenKey(index - 1);
+            try
+            {
+                SaveOpenKey(layer, keyBox, false);
+                if (index == 0) ShowOpenSetup(); else ShowOpenKey(index - 1);
+            }
+            catch (Exception ex) { ShowError(ex); }
         };
         var next = WithAutomationId(PrimaryButton(index == layers.Count - 1 ? Localization.Translate("SummaryButton") : Localization.Translate("NextButton")), "OpenLayerNextButton");
         next.Click += (_, _) =>
@@ -355,7 +363,7 @@ public partial class MainWindow
     {
         if (algorithmBox.SelectedItem is not CryptoProfile profile) throw new InvalidOperationException(Localization.Translate("ErrorChooseAlgorithm"));
         // With requireKey, whitespace-only keys are rejected. Non-empty text is validated
-        // untrimmed but stored trimmed, so the saved key can differ from what was checked.
+        // untrimmed, outer spaces allowed, and stored trimmed.
         if (requireKey && string.IsNullOrWhiteSpace(keyBox.Text)) throw new InvalidOperationException(Localization.Translate("ErrorEnterKeyIteration", index + 1));
         if (!string.IsNullOrEmpty(keyBox.Text)) ValidateSecret(Localization.Translate("SecretIterationKeyName", index + 1), keyBox.Text);
         // The license is checked again on save, so a profile that is not allowed cannot be stored
