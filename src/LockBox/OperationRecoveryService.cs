@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Text.Json;
 
 namespace LockBox;
@@ -21,39 +23,78 @@ public static class OperationRecoveryService
 
     public static RecoveryTracker CreateTracker(RecoverableOperationKind kind) => new(kind, JournalDirectory);
 
-    public static bool HasInterruptedOperations()
-        => Directory.Exists(JournalDirectory) && Directory.EnumerateFiles(JournalDirectory, "*.json").Any();
+    public static bool HasInterruptedOperations() => InterruptedJournals().Any();
 
     /// <summary>
-    /// Rolls back every operation whose journal was left behind and returns how many there were.
-    /// A journal that cannot be read is removed, since nothing can be recovered from it.
+    /// Rolls back every operation whose journal was left behind by a process that has ended, and
+    /// returns how many there were. A journal that cannot be read is removed, since nothing can be
+    /// recovered from it.
     /// </summary>
     public static int RecoverInterruptedOperations()
     {
-        if (!Directory.Exists(JournalDirectory))
-            return 0;
         int count = 0;
-        foreach (string journalPath in Directory.EnumerateFiles(JournalDirectory, "*.json").ToList())
+        foreach ((string journalPath, RecoveryJournal journal) in InterruptedJournals().ToList())
         {
-            try
-            {
-                RecoveryJournal journal = JsonSerializer.Deserialize<RecoveryJournal>(File.ReadAllText(journalPath));
-                if (journal is not null)
-                    RecoveryTracker.RollBack(journal);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
-            {
-            }
+            if (journal is not null)
+                RecoveryTracker.RollBack(journal);
             RecoveryTracker.DeleteQuiet(journalPath);
             count++;
         }
         return count;
+    }
+
+    /// <summary>
+    /// The journals whose writing process has ended; a journal that names no process counts as
+    /// interrupted, and one that is gone when read (its operation completed) is passed over.
+    /// </summary>
+    private static IEnumerable<(string Path, RecoveryJournal Journal)> InterruptedJournals()
+    {
+        if (!Directory.Exists(JournalDirectory))
+            yield break;
+        foreach (string journalPath in Directory.EnumerateFiles(JournalDirectory, "*.json"))
+        {
+            RecoveryJournal journal = null;
+            try
+            {
+                journal = JsonSerializer.Deserialize<RecoveryJournal>(File.ReadAllText(journalPath));
+            }
+            catch (FileNotFoundException)
+            {
+                continue;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+            {
+            }
+            if (journal is null || !IsWriterRunning(journal))
+                yield return (journalPath, journal);
+        }
+    }
+
+    /// <summary>
+    /// The writer runs when a process with its id is running and started when it did, so that an
+    /// id the system has since reused is not taken for it.
+    /// </summary>
+    private static bool IsWriterRunning(RecoveryJournal journal)
+    {
+        if (journal.ProcessId is not int processId || journal.ProcessStartTime is not DateTime startTime)
+            return false;
+        try
+        {
+            using Process process = Process.GetProcessById(processId);
+            return Math.Abs((process.StartTime.ToUniversalTime() - startTime).TotalSeconds) < 1;
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception)
+        {
+            return false;
+        }
     }
 }
 
 internal sealed class RecoveryJournal
 {
     public RecoverableOperationKind Kind { get; set; }
+    public int? ProcessId { get; set; }
+    public DateTime? ProcessStartTime { get; set; }
     public List<RecoveryJournalEntry> Created { get; set; } = [];
     public List<RecoveryJournalEntry> Replaced { get; set; } = [];
 }
@@ -74,7 +115,8 @@ public sealed class RecoveryTracker : IDisposable
 
     internal RecoveryTracker(RecoverableOperationKind kind, string journalDirectory)
     {
-        _journal = new RecoveryJournal { Kind = kind };
+        using Process current = Process.GetCurrentProcess();
+        _journal = new RecoveryJournal { Kind = kind, ProcessId = current.Id, ProcessStartTime = current.StartTime.ToUniversalTime() };
         Directory.CreateDirectory(journalDirectory);
         _journalPath = Path.Combine(journalDirectory, Guid.NewGuid().ToString("N") + ".json");
         Save();

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json;
 using LockBox.Licensing;
 
 namespace LockBox.Tests;
@@ -151,7 +152,7 @@ public class ContainerTests
     }
 
     [Fact]
-    public async Task CrashedOperationIsRolledBackAtTheNextStart()
+    public void CrashedOperationIsRolledBackAtTheNextStart()
     {
         using var files = new TestFiles();
         File.WriteAllText(files.Path("kept.lbx"), "old");
@@ -161,14 +162,43 @@ public class ContainerTests
         File.WriteAllText(files.Path("kept.lbx"), "half written");
         tracker.TrackCreatedDirectory(files.Path("made"));
         Directory.CreateDirectory(files.Path("made"));
+        using var running = OperationRecoveryService.CreateTracker(RecoverableOperationKind.Open);
+        running.TrackCreatedFile(files.Path("running.txt"));
+        File.WriteAllText(files.Path("running.txt"), "still being written");
+
+        // This process's id with another start time: the id of a writer that has ended, reused.
+        string crashedJournal = JournalTracking(files.Path("kept.lbx"));
+        var journal = JsonSerializer.Deserialize<RecoveryJournal>(File.ReadAllText(crashedJournal));
+        journal.ProcessStartTime = journal.ProcessStartTime.Value.AddDays(-1);
+        File.WriteAllText(crashedJournal, JsonSerializer.Serialize(journal));
+        string runningJournal = JournalTracking(files.Path("running.txt"));
 
         Assert.True(OperationRecoveryService.HasInterruptedOperations());
-        Assert.Equal(1, OperationRecoveryService.RecoverInterruptedOperations());
+        OperationRecoveryService.RecoverInterruptedOperations();
         Assert.Equal("old", File.ReadAllText(files.Path("kept.lbx")));
         Assert.False(Directory.Exists(files.Path("made")));
-        Assert.False(OperationRecoveryService.HasInterruptedOperations());
+        Assert.False(File.Exists(crashedJournal));
+        Assert.True(File.Exists(runningJournal));
+        Assert.True(File.Exists(files.Path("running.txt")));
         GC.KeepAlive(tracker);
     }
+
+    /// <summary>
+    /// The journal that tracks the path; other tests' journals may come and go meanwhile.
+    /// </summary>
+    private static string JournalTracking(string createdPath) => Directory
+        .EnumerateFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LockBox", "Recovery"), "*.json")
+        .Single(path =>
+        {
+            try
+            {
+                return File.ReadAllText(path).Contains(JsonSerializer.Serialize(createdPath));
+            }
+            catch (FileNotFoundException)
+            {
+                return false;
+            }
+        });
 
     /// <summary>
     /// Reports on the caller's thread, unlike Progress, so the test sees every report in order.
