@@ -311,7 +311,7 @@ namespace Lockbox
 		private void Button1_Click(object sender, EventArgs e)
 		{
 			GPhone = TextBox1.Text;
-			if (!Versioned.IsNumeric(GPhone))
+			if (!Versioned.IsNumeric(GPhone) || !LikeOperator.LikeString(GPhone, "##########", CompareMethod.Binary))
 			{
 				MessageBox.Show("Enter 10 valid digits.", "Required Information.", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 				TextBox1.Text = "";
@@ -340,6 +340,11 @@ namespace Lockbox
 			{
 				carrier1 = "@messaging.sprintpcs.com";
 			}
+			else
+			{
+				MessageBox.Show("Choose a listed carrier.", "Required Information.", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+				return;
+			}
 			Close();
 			Dispose();
 		}
@@ -349,7 +354,7 @@ namespace Lockbox
 			if (e.KeyCode == Keys.Return)
 			{
 				GPhone = TextBox1.Text;
-				if (!Versioned.IsNumeric(GPhone))
+				if (!Versioned.IsNumeric(GPhone) || !LikeOperator.LikeString(GPhone, "##########", CompareMethod.Binary))
 				{
 					MessageBox.Show("Enter 10 valid digits.", "Required Information.", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
 					TextBox1.Text = "";
@@ -377,6 +382,11 @@ namespace Lockbox
 				else if (Operators.CompareString(text, "Sprint", false) == 0)
 				{
 					carrier1 = "@messaging.sprintpcs.com";
+				}
+				else
+				{
+					MessageBox.Show("Choose a listed carrier.", "Required Information.", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+					return;
 				}
 				Close();
 				Dispose();

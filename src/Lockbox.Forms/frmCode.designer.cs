@@ -173,7 +173,7 @@ namespace Lockbox
 			txtCode.Size = new Size(110, 20);
 			txtCode.TabIndex = 2;
 			txtCode.TextAlign = HorizontalAlignment.Center;
-			Timer1.Interval = 700;
+			Timer1.Interval = 1000;
 			AutoScaleDimensions = new SizeF(6f, 13f);
 			AutoScaleMode = AutoScaleMode.Font;
 			ClientSize = new Size(136, 148);

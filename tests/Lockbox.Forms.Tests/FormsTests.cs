@@ -79,7 +79,7 @@ namespace Lockbox
 		}
 
 		[Fact]
-		public void Form3RefusesNineDigitsAndLetters()
+		public void Form3RefusesNineDigitsLettersAndUnlistedCarrier()
 		{
 			Form3 form = new Form3();
 			form.Show();
@@ -88,6 +88,9 @@ namespace Lockbox
 			form.TextBox1.Text = "abcdefghij";
 			Assert.Equal("Required Information.", Answer(form, () => PressEnter(form, "TextBox1_KeyDown")));
 			Assert.Equal("", form.TextBox1.Text);
+			form.TextBox1.Text = "2125551212";
+			form.ComboBox1.Text = "Verzion";
+			Assert.Equal("Required Information.", Answer(form, form.Button1.PerformClick));
 			Assert.False(form.IsDisposed);
 			form.Dispose();
 		}
