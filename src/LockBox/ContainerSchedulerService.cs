@@ -181,8 +181,8 @@ public sealed partial class ContainerSchedulerService : IDisposable
 
     /// <summary>
     /// Returns 0 for a blank or missing folder. Files that vanish or cannot be read during
-    /// enumeration are skipped, so the result is a best-effort lower bound, and it saturates at
-    /// long.MaxValue instead of overflowing.
+    /// enumeration, and subfolders that cannot be listed, are skipped, so the result is a
+    /// best-effort lower bound, and it saturates at long.MaxValue instead of overflowing.
     /// </summary>
     public static long EstimateFolderSize(string folderPath)
     {
@@ -192,7 +192,7 @@ public sealed partial class ContainerSchedulerService : IDisposable
         }
 
         long total = 0;
-        foreach (string file in Directory.EnumerateFiles(folderPath, "*", SearchOption.AllDirectories))
+        foreach (string file in Directory.EnumerateFiles(folderPath, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
         {
             try
             {

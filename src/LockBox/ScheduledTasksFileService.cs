@@ -148,6 +148,12 @@ public static class ScheduledTasksFileService
                 Localization.Translate("SchedulerImportInvalidFile"),
                 exception);
         }
+        catch (ArgumentException exception)
+        {
+            throw new InvalidDataException(
+                Localization.Translate("SchedulerImportInvalidFile"),
+                exception);
+        }
         catch (JsonException exception)
         {
             throw new InvalidDataException(
