@@ -43,9 +43,9 @@ public static partial class LockBoxContainerService
                     string entryPath = NormalizeBrowserPath(entry.FullName);
                     if (entryPath.Length == 0)
                         continue;
-                    AddMissingSelectedDirectories(items, entryPath);
+                    AddMissingParentDirectories(items, entryPath);
                     if (entryPath.EndsWith('/'))
-                        AddSelectedDirectory(items, entryPath);
+                        AddDirectoryItem(items, entryPath);
                     else
                         items[entryPath] = new ContainerBrowserItem
                         {
@@ -74,7 +74,7 @@ public static partial class LockBoxContainerService
         }
     }
 
-    private static void AddSelectedDirectory(Dictionary<string, ContainerBrowserItem> result, string entryPath)
+    private static void AddDirectoryItem(Dictionary<string, ContainerBrowserItem> result, string entryPath)
     {
         if (!result.ContainsKey(entryPath))
             result[entryPath] = new ContainerBrowserItem
@@ -231,7 +231,7 @@ public static partial class LockBoxContainerService
                 LicenseEdition = request.LicenseEdition
             }, null, cancellationToken))
             {
-                if (!UsesSameOrderedItems(entries.Select(entry => entry.Item).ToList(), written.Items))
+                if (!UsesSameItems(entries.Select(entry => entry.Item).ToList(), written.Items))
                     throw new InvalidDataException(Localization.Translate("BrowserEditVerifyFailed"));
             }
 

@@ -191,7 +191,7 @@ public static partial class LockBoxContainerService
     private sealed class HmacVerifyingStream : ContainerStreamBase
     {
         private Stream input;
-        private readonly System.Security.Cryptography.IncrementalHash mac;
+        private readonly IncrementalHash mac;
         private readonly int tagBytes;
         private long ciphertextRemaining;
         private bool finalized;
@@ -205,7 +205,7 @@ public static partial class LockBoxContainerService
             tagBytes = profile.TagBytes;
             if (ciphertextRemaining <= 0)
                 throw new InvalidDataException(Localization.Translate("ErrorLayerDamaged"));
-            mac = System.Security.Cryptography.IncrementalHash.CreateHMAC(profile.MacHash, key);
+            mac = IncrementalHash.CreateHMAC(profile.MacHash, key);
         }
 
         public override int Read(byte[] buffer, int offset, int count)
@@ -283,31 +283,31 @@ public static partial class LockBoxContainerService
             _counterBuffer = (byte[])_nonceBase.Clone();
             _aad = LockBoxContainerService.BuildLayerAad(_profile.Id, layer.Index);
 
-            byte[] materialVal = LockBoxContainerService.DeriveMasterKeyMaterial(password, Convert.FromBase64String(layer.SaltBase64), layer.KdfIterations, _profile.RequiredKeyMaterialBytes);
+            byte[] material = LockBoxContainerService.DeriveMasterKeyMaterial(password, Convert.FromBase64String(layer.SaltBase64), layer.KdfIterations, _profile.RequiredKeyMaterialBytes);
             // The derived material is the encryption key followed by the MAC key. The slices are
             // copies, so all three arrays are zeroed in finally.
-            byte[] encryptionKeyVal = materialVal[.._profile.EncryptionKeyBytes];
-            byte[] authenticationKeyVal = materialVal[_profile.EncryptionKeyBytes..];
+            byte[] encryptionKey = material[.._profile.EncryptionKeyBytes];
+            byte[] authenticationKey = material[_profile.EncryptionKeyBytes..];
 
             try
             {
                 if (_profile.MacKeyBytes == 0)
                 {
-                    _engine = LockBoxContainerService.CreateAeadEngine(_profile, encryptionKeyVal);
+                    _engine = LockBoxContainerService.CreateAeadEngine(_profile, encryptionKey);
                 }
                 else
                 {
-                    _input = new HmacVerifyingStream(input, layer, _profile, authenticationKeyVal);
+                    _input = new HmacVerifyingStream(input, layer, _profile, authenticationKey);
                     _nonceBase.CopyTo(_counterBlock, 0);
                     if (_profile.BlockCipherName is not null)
                     {
                         _bcBlockCipher = LockBoxContainerService.CreateBlockCipher(_profile.BlockCipherName);
-                        _bcBlockCipher.Init(true, new KeyParameter(encryptionKeyVal));
+                        _bcBlockCipher.Init(true, new KeyParameter(encryptionKey));
                     }
                     else
                     {
                         _aes = Aes.Create();
-                        _aes.Key = encryptionKeyVal;
+                        _aes.Key = encryptionKey;
                         _aes.Mode = _profile.Kind == CryptoProfileKind.AesCbcHmac ? CipherMode.CBC : CipherMode.ECB;
                         _aes.Padding = _profile.Kind == CryptoProfileKind.AesCbcHmac ? PaddingMode.PKCS7 : PaddingMode.None;
                         if (_profile.Kind == CryptoProfileKind.AesCbcHmac)
@@ -332,9 +332,9 @@ public static partial class LockBoxContainerService
             }
             finally
             {
-                CryptographicOperations.ZeroMemory(materialVal);
-                CryptographicOperations.ZeroMemory(encryptionKeyVal);
-                CryptographicOperations.ZeroMemory(authenticationKeyVal);
+                CryptographicOperations.ZeroMemory(material);
+                CryptographicOperations.ZeroMemory(encryptionKey);
+                CryptographicOperations.ZeroMemory(authenticationKey);
             }
         }
 
@@ -352,14 +352,14 @@ public static partial class LockBoxContainerService
                 _input.ReadExactly(actualTag);
                 // Each chunk's nonce is the base nonce with the chunk counter XORed into its last
                 // 8 bytes, so the chunk order must match the order used when encrypting.
-                byte[] counter = LockBoxContainerService.BuildAeadNonce(_nonceBase, _chunkCounter++);
+                byte[] chunkNonce = LockBoxContainerService.BuildAeadNonce(_nonceBase, _chunkCounter++);
                 var cipherSpan = rentedCipher.AsSpan(0, _plainCount);
                 var plainSpan = _plainChunk.AsSpan(0, _plainCount);
                 switch (_engine)
                 {
-                    case AesGcm gcm: gcm.Decrypt(counter, cipherSpan, actualTag, plainSpan, _aad); break;
-                    case AesCcm ccm: ccm.Decrypt(counter, cipherSpan, actualTag, plainSpan, _aad); break;
-                    default: ((ChaCha20Poly1305)_engine!).Decrypt(counter, cipherSpan, actualTag, plainSpan, _aad); break;
+                    case AesGcm gcm: gcm.Decrypt(chunkNonce, cipherSpan, actualTag, plainSpan, _aad); break;
+                    case AesCcm ccm: ccm.Decrypt(chunkNonce, cipherSpan, actualTag, plainSpan, _aad); break;
+                    default: ((ChaCha20Poly1305)_engine!).Decrypt(chunkNonce, cipherSpan, actualTag, plainSpan, _aad); break;
                 }
                 _plainOffset = 0;
             }
@@ -475,7 +475,7 @@ public static partial class LockBoxContainerService
     /// <summary>
     /// Compares the two lists as sets of path, kind and size, ignoring their order.
     /// </summary>
-    private static bool UsesSameOrderedItems(IReadOnlyList<ContainerBrowserItem> target, IReadOnlyList<ContainerBrowserItem> current)
+    private static bool UsesSameItems(IReadOnlyList<ContainerBrowserItem> target, IReadOnlyList<ContainerBrowserItem> current)
         => target.Select(item => (item.EntryPath, item.IsDirectory, item.Size))
             .OrderBy(item => item.EntryPath, StringComparer.Ordinal)
             .SequenceEqual(current.Select(item => (item.EntryPath, item.IsDirectory, item.Size))
@@ -798,7 +798,7 @@ public static partial class LockBoxContainerService
         return entryPath.StartsWith(parent, StringComparison.Ordinal);
     }
 
-    private static void AddMissingSelectedDirectories(Dictionary<string, ContainerBrowserItem> result, string entryPath)
+    private static void AddMissingParentDirectories(Dictionary<string, ContainerBrowserItem> result, string entryPath)
     {
         string[] parts = entryPath.TrimEnd('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
         // Both branches give the same count, so the last segment, whether a file or a folder, is
@@ -807,7 +807,7 @@ public static partial class LockBoxContainerService
         for (int index = 0; index < count; index++)
         {
             string parent = string.Join('/', parts.Take(index + 1)) + "/";
-            AddSelectedDirectory(result, parent);
+            AddDirectoryItem(result, parent);
         }
     }
 

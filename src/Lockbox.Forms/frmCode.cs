@@ -12,10 +12,10 @@ namespace Lockbox
 		private void frmCode_Load(object sender, EventArgs e)
 		{
 			ParsePhone = Form3.GPhone;
-			p1 = Strings.Mid(Conversions.ToString(ParsePhone), 1, 3);
-			p2 = Strings.Mid(Conversions.ToString(ParsePhone), 4, 3);
-			p3 = Strings.Mid(Conversions.ToString(ParsePhone), 7, 4);
-			Label2.Text = Conversions.ToString(p1) + "." + Conversions.ToString(p2) + "." + Conversions.ToString(p3);
+			areaCode = Strings.Mid(Conversions.ToString(ParsePhone), 1, 3);
+			exchange = Strings.Mid(Conversions.ToString(ParsePhone), 4, 3);
+			lineNumber = Strings.Mid(Conversions.ToString(ParsePhone), 7, 4);
+			Label2.Text = Conversions.ToString(areaCode) + "." + Conversions.ToString(exchange) + "." + Conversions.ToString(lineNumber);
 			VBMath.Randomize();
 			NewCode = Conversion.Int(VBMath.Rnd() * 900000f) + 100000f;
 			TCode = Conversions.ToString(NewCode);

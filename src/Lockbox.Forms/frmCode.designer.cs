@@ -47,11 +47,11 @@ namespace Lockbox
 
 		private object ParsePhone;
 
-		private object p1;
+		private object areaCode;
 
-		private object p2;
+		private object exchange;
 
-		private object p3;
+		private object lineNumber;
 
 		private object tempcode;
 
@@ -65,7 +65,7 @@ namespace Lockbox
 		{
 			base.ResizeEnd += new EventHandler(frmCode_ResizeEnd);
 			base.Load += new EventHandler(frmCode_Load);
-			base.FormClosing += new FormClosingEventHandler(Form1_FormClosing);
+			base.FormClosing += new FormClosingEventHandler(frmCode_FormClosing);
 			base.FormClosed += new FormClosedEventHandler(frmCode_FormClosed);
 			base.Resize += new EventHandler(frmCode_Resize);
 			base.ResizeBegin += new EventHandler(frmCode_ResizeBegin);
@@ -373,7 +373,7 @@ namespace Lockbox
 			ProjectData.EndApp();
 		}
 
-		private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+		private void frmCode_FormClosing(object sender, FormClosingEventArgs e)
 		{
 		}
 

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace App.Startup;
 
-internal static class LicenseFileUtil
+internal static class ScheduledTaskCatalog
 {
     /// <summary>
     /// Deletion failures, including missing permissions or locked files, are swallowed, so callers
@@ -32,7 +32,7 @@ internal static class LicenseFileUtil
     };
 }
 
-internal sealed class LicenseSnapshot
+internal sealed class ScheduledTaskCatalogSnapshot
 {
     public DateTimeOffset SavedAt { get; set; }
 
