@@ -1,4 +1,3 @@
-using App.Startup;
 using System.Windows;
 
 namespace LockBox;

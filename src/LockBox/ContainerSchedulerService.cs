@@ -1,11 +1,4 @@
-using App.Startup;
 using LockBox.Licensing;
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace LockBox;
 
@@ -256,9 +249,9 @@ public sealed partial class ContainerSchedulerService : IDisposable
         int layerCount = request.Layers.Count;
         // The hard bound of 20 layers applies whatever the edition allows; the edition can only
         // lower it further.
-        if (layerCount is < 1 or > 20)
+        if (layerCount is < 1 or > LockBoxContainerService.MaxLayerCount)
         {
-            throw new InvalidOperationException(Localization.Translate("ServiceLayerCountInvalid", 20));
+            throw new InvalidOperationException(Localization.Translate("ServiceLayerCountInvalid", LockBoxContainerService.MaxLayerCount));
         }
 
         if (layerCount > policy.MaxEncryptionLayers)

@@ -1,7 +1,4 @@
 using LockBox.Licensing;
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Security.Cryptography;
 
 namespace LockBox;

@@ -1,6 +1,3 @@
-using System.IO;
-using System.Text.Json.Serialization;
-
 namespace LockBox;
 
 public sealed class ContainerMetadata

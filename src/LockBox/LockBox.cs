@@ -1,5 +1,4 @@
 using App.Startup;
-using LockBox.Licensing;
 
 #pragma warning disable CS1591
 

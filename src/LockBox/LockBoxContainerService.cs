@@ -1,8 +1,6 @@
 using System.Buffers;
-using System.IO;
 using System.Globalization;
 using System.IO.Compression;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -801,9 +799,8 @@ public static partial class LockBoxContainerService
     private static void AddMissingParentDirectories(Dictionary<string, ContainerBrowserItem> result, string entryPath)
     {
         string[] parts = entryPath.TrimEnd('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
-        // Both branches give the same count, so the last segment, whether a file or a folder, is
-        // never added as a parent.
-        int count = entryPath.EndsWith("/", StringComparison.Ordinal) ? parts.Length - 1 : parts.Length - 1;
+        // The last segment, whether a file or a folder, is never added as a parent.
+        int count = parts.Length - 1;
         for (int index = 0; index < count; index++)
         {
             string parent = string.Join('/', parts.Take(index + 1)) + "/";
@@ -1333,7 +1330,7 @@ public static partial class LockBoxContainerService
     }
 
     /// <summary>
-    /// Seven int fields are always written: version, metadata KDF and the four metadata lengths. A
+    /// Six int fields are always written: version, metadata KDF and the four metadata lengths. A
     /// verifier adds three more ints plus its salt and tag.
     /// </summary>
     private static long CalculateLayeredFileLength(EncryptedMetadata encryptedMetadata, DestructionVerifier? destructionVerifier)

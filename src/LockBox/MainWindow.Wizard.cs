@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Runtime.Versioning;
 using App.Startup;
 using LockBox.Licensing;
 

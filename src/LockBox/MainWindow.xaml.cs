@@ -1,11 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Markup;
-using LockBox.Licensing;
 
 namespace LockBox;
 

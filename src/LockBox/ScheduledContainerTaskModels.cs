@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace LockBox;
 
 public sealed class ScheduledContainerTaskDefinition

@@ -1,8 +1,6 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using LockBox;
 using LockBox.Licensing;
 
 namespace LockBox;
@@ -267,7 +265,7 @@ public static class ScheduledTasksFileService
     /// </summary>
     private static ScheduledContainerTaskDefinition ToDefinition(
         TaskRecord task,
-        LockBox.Licensing.LicenseEdition licenseEdition)
+        LicenseEdition licenseEdition)
     {
         // A task with no request section makes the whole import fail, rather than skipping that
         // one task.
